@@ -1,0 +1,12 @@
+using System.Windows.Controls;
+using UserControl = System.Windows.Controls.UserControl;
+
+namespace Garbenia.Views;
+
+public partial class DialPadView : UserControl
+{
+    /// <summary>
+    /// Only loads the XAML. This code-behind adds no behaviour.
+    /// </summary>
+    public DialPadView() => InitializeComponent();
+}
