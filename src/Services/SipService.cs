@@ -646,10 +646,10 @@ public sealed class SipService : IDisposable
                 // A renewal only refreshes status. A fresh registration also updates presence and
                 // looks up the public address.
                 var update = account.State.Success(generation, IsInCall);
-                if (update == RegistrationUpdate.Ignore) return;
+                if (update == RegistrationUpdate.Ignored) return;
                 NotifyRegistration();
                 if (update == RegistrationUpdate.Renewed) return;
-                if (update == RegistrationUpdate.Idle) _webhook.FireStatusChange("available", username: sip.Username);
+                if (update == RegistrationUpdate.Idle) _webhook.FireStatusChange("available", extension: sip.Username);
                 else UpdateCallPresence();
                 _ = DiscoverAddressAsync(account, generation);
             });
@@ -684,7 +684,7 @@ public sealed class SipService : IDisposable
         StopAgent(account, false);
         _log.Warn($"Registration lost: Retry in {delay.Value.TotalSeconds}s.");
         NotifyRegistration();
-        _webhook.FireStatusChange("offline", username: account.Settings.Username);
+        _webhook.FireStatusChange("offline", extension: account.Settings.Username);
         account.Retry = new Timer(_ => Post(() =>
         { if (account.State.Current(ticket)) BeginRegistration(account, true); }),
             null, delay.Value, Timeout.InfiniteTimeSpan);
@@ -698,7 +698,7 @@ public sealed class SipService : IDisposable
             // The transport stays open for the live call, but the binding is removed.
             if (HasCall(account)) { account.State.Stop(); StopAgent(account, true); }
             else CloseTransport(account, true);
-            _webhook.FireStatusChange("offline", username: account.Settings.Username);
+            _webhook.FireStatusChange("offline", extension: account.Settings.Username);
         }
         NotifyRegistration();
     }

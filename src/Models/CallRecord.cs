@@ -1,0 +1,16 @@
+namespace Garbenia.Models;
+
+/// <summary>
+/// One row of call history, written when a call ends.
+/// </summary>
+public class CallRecord
+{
+    public int Id { get; set; }
+    public string CallId { get; set; } = string.Empty;
+    public string Direction { get; set; } = string.Empty;
+    public string RemoteNumber { get; set; } = string.Empty;
+    public string RemoteName { get; set; } = string.Empty;
+    public DateTime StartTime { get; set; }
+    public int DurationSeconds { get; set; }
+    public string Disposition { get; set; } = string.Empty;
+}
