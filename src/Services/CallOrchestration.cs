@@ -287,6 +287,9 @@ internal sealed class CallMediaSession : VoIPMediaSession
 
     public CallMediaSession(MediaEndPoints endpoints) : base(endpoints) { }
 
+    // The session builds its RTP channel through this, so every packet it sends passes the gate.
+    protected override RTPChannel CreateRtpChannel() => new AudioChannel(this);
+
     private sealed class AudioChannel : RTPChannel
     {
         private CallMediaSession? _session;

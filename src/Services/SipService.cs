@@ -285,7 +285,7 @@ public sealed class SipService : IDisposable
         return false;
     }
 
-    internal void Reject(CallLeg leg) { if (leg?.State == LegState.Ringing) Calls.End(leg, "rejected", true); }
+    internal void Reject(CallLeg leg) { if (leg?.State == LegState.Incoming) Calls.End(leg, "rejected", true); }
 
     public void Hangup() { var leg = Calls.Active; if (leg != null) Calls.End(leg, leg.ConnectedAt.HasValue ? "answered" : "cancelled", true); }
 
