@@ -38,4 +38,18 @@ public sealed class CallHistoryServiceTests : IDisposable
         await _history.ClearHistoryAsync();
         Assert.Empty(await _history.GetCallsAsync());
     }
+
+    [Fact]
+    public async Task PruneKeepsTheCutoffAndTheListHonoursItsLimit()
+    {
+        var cutoff = new DateTime(2026, 3, 1, 0, 0, 0, DateTimeKind.Utc);
+        await _history.AddCallAsync(Call("old", cutoff.AddSeconds(-1)));
+        await _history.AddCallAsync(Call("edge", cutoff));
+        await _history.AddCallAsync(Call("new", cutoff.AddDays(1)));
+
+        await _history.PruneAsync(cutoff);
+
+        Assert.Equal(["new", "edge"], (await _history.GetCallsAsync()).Select(c => c.RemoteNumber));
+        Assert.Equal(["new"], (await _history.GetCallsAsync(1)).Select(c => c.RemoteNumber));
+    }
 }
