@@ -36,10 +36,11 @@ public sealed class CallRulesTests
         transfer.Notify("refer;id=8", Frag, "SIP/2.0 200 OK", allowMissingId: false);
         transfer.Notify("refer", Frag, "SIP/2.0 200 OK", allowMissingId: false);
         if (notifyFirst) transfer.Notify("refer;id=7", Frag, "SIP/2.0 200 OK", false);
-        transfer.Response(202);
-        Assert.Equal(notifyFirst, transfer.Result.IsCompleted);
-        if (!notifyFirst) transfer.Notify("refer;id=7", Frag, "SIP/2.0 100 Trying", false);
-        if (!notifyFirst) transfer.Notify("refer;id=7", Frag, "SIP/2.0 200 OK", false);
+        else transfer.Response(202);
+        transfer.Notify("refer;id=7", Frag, "SIP/2.0 100 Trying", false);
+        Assert.False(transfer.Result.IsCompleted);
+        if (notifyFirst) transfer.Response(202);
+        else transfer.Notify("refer;id=7", Frag, "SIP/2.0 200 OK", false);
 
         Assert.True(await transfer.Result);
         Assert.Equal(1, confirmed);
