@@ -20,8 +20,9 @@ public class AppDbContext : DbContext
     protected override void OnConfiguring(DbContextOptionsBuilder optionsBuilder)
     {
         if (optionsBuilder.IsConfigured) return;
-        // SQLite creates the file but not its folder.
+        // SQLite creates the file but not its folder. No pooling, so a disposed context closes
+        // the file and Reset can delete it.
         Directory.CreateDirectory(SettingsService.DefaultDirectory);
-        optionsBuilder.UseSqlite("Data Source=" + Path.Combine(SettingsService.DefaultDirectory, "history.db"));
+        optionsBuilder.UseSqlite("Data Source=" + Path.Combine(SettingsService.DefaultDirectory, "history.db") + ";Pooling=False");
     }
 }

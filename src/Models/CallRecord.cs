@@ -11,6 +11,8 @@ public class CallRecord
     public string RemoteNumber { get; set; } = string.Empty;
     public string RemoteName { get; set; } = string.Empty;
     public DateTime StartTime { get; set; }
+    // Stored as UTC; SQLite reads it back as Unspecified. Getter-only, so EF leaves it unmapped.
+    public DateTime LocalStartTime => DateTime.SpecifyKind(StartTime, DateTimeKind.Utc).ToLocalTime();
     public int DurationSeconds { get; set; }
     public string Disposition { get; set; } = string.Empty;
 }
