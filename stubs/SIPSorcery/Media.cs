@@ -20,7 +20,6 @@ public class VoIPMediaSession
     private static readonly AudioFormat[] DefaultFormats = [new(AudioCodecsEnum.PCMU, 0), new(AudioCodecsEnum.PCMA, 8)];
 
     private readonly MediaEndPoints _endpoints;
-    private readonly RTPChannel _rtpChannel;
     private SDP? _remote;
     private MediaStreamStatusEnum? _audioStatus;
 
@@ -28,8 +27,8 @@ public class VoIPMediaSession
     {
         _endpoints = mediaEndPoints;
         AudioStream = new AudioStream(new SDPMediaFormat(LocalFormats()[0]));
-        // Built once here so a subclass can substitute its own channel.
-        _rtpChannel = CreateRtpChannel();
+        // Called here so a subclass can substitute its own channel; with no network nothing is sent on it.
+        CreateRtpChannel();
     }
 
     public AudioStream AudioStream { get; }

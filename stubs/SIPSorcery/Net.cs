@@ -8,7 +8,7 @@ using SIPSorceryMedia.Abstractions;
 
 namespace SIPSorcery.Net;
 
-public enum RTPChannelSocketsEnum { RTP, Control }
+public enum RTPChannelSocketsEnum { RTP }
 
 public class RTPChannel
 {
@@ -54,7 +54,7 @@ public enum SDPMediaTypesEnum { audio }
 
 public enum MediaStreamStatusEnum { SendRecv, SendOnly, RecvOnly, Inactive }
 
-public enum SdpType { offer, answer }
+public enum SdpType { answer }
 
 public enum SetDescriptionResultEnum { OK, NoRemoteMedia, AudioIncompatible }
 
@@ -135,13 +135,9 @@ public sealed class SDP
                     var fields = value.Split(' ', StringSplitOptions.RemoveEmptyEntries);
                     section = null;
                     if (fields.Length < 3 || fields[0] != "audio") break;
-                    section = new AudioSection { Port = int.TryParse(fields[1].Split('/')[0], out var port) ? port : 0, Protocol = fields[2] };
+                    section = new AudioSection();
                     foreach (var id in fields.Skip(3)) if (int.TryParse(id, out var format)) section.FormatIds.Add(format);
                     sdp.AudioSections.Add(section);
-                    break;
-                case 'c' when !inMedia || section is not null:
-                    var parts = value.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-                    if (parts.Length >= 3) sdp.Address = parts[2].Split('/')[0];
                     break;
                 case 'a':
                     if (MediaStreamStatusType.Parse(value) is { } status)

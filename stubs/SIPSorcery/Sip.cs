@@ -4,7 +4,7 @@ using System.Text;
 
 namespace SIPSorcery.SIP;
 
-public enum SIPSchemesEnum { sip, sips, tel }
+public enum SIPSchemesEnum { sip, tel }
 
 /// Ordered name/value pairs, such as URI parameters (';') or URI headers ('&').
 public sealed class SIPParameters

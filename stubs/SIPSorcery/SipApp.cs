@@ -6,24 +6,15 @@ using SIPSorcery.Media;
 
 namespace SIPSorcery.SIP.App;
 
-public enum SIPCallDirection { In, Out }
+public enum SIPCallDirection { Out }
 
-public sealed class SIPCallDescriptor(string username, string password, string uri, string from, string to,
-    string? routeSet, List<string>? customHeaders, string? authUsername, SIPCallDirection callDirection,
-    string contentType, string? content, IPAddress? publicIPAddress)
+public sealed class SIPCallDescriptor
 {
-    public string Username { get; } = username;
-    public string Password { get; } = password;
-    public string Uri { get; } = uri;
-    public string From { get; } = from;
-    public string To { get; } = to;
-    public string? RouteSet { get; } = routeSet;
-    public List<string>? CustomHeaders { get; } = customHeaders;
-    public string? AuthUsername { get; } = authUsername;
-    public SIPCallDirection CallDirection { get; } = callDirection;
-    public string ContentType { get; } = contentType;
-    public string? Content { get; } = content;
-    public IPAddress? PublicIPAddress { get; } = publicIPAddress;
+    // No call is placed, so nothing reads the call's details.
+    public SIPCallDescriptor(string username, string password, string uri, string from, string to,
+        string? routeSet, List<string>? customHeaders, string? authUsername, SIPCallDirection callDirection,
+        string contentType, string? content, IPAddress? publicIPAddress) { }
+
     public string? CallId { get; init; }
 }
 

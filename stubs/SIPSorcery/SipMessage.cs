@@ -7,12 +7,9 @@ public enum SIPMethodsEnum { INVITE, OPTIONS, UPDATE, NOTIFY, REFER }
 public enum SIPResponseStatusCodesEnum
 {
     Ok = 200,
-    Unauthorised = 401,
-    ProxyAuthenticationRequired = 407,
     UnsupportedMediaType = 415,
     CallLegTransactionDoesNotExist = 481,
     BusyHere = 486,
-    RequestTerminated = 487,
     NotAcceptableHere = 488,
 }
 
@@ -107,14 +104,13 @@ public sealed class SIPRequest(SIPMethodsEnum method, SIPURI uri, SIPHeader head
 
 public sealed class SIPResponse
 {
-    private SIPResponse(SIPResponseStatusCodesEnum status, string? reasonPhrase, SIPHeader header)
+    private SIPResponse(SIPResponseStatusCodesEnum status, SIPHeader header)
     {
-        Status = status; ReasonPhrase = reasonPhrase; Header = header;
+        Status = status; Header = header;
     }
 
     public SIPResponseStatusCodesEnum Status { get; }
     public int StatusCode => (int)Status;
-    public string? ReasonPhrase { get; }
     public SIPHeader Header { get; set; }
     public string? Body { get; set; }
 
@@ -124,6 +120,6 @@ public sealed class SIPResponse
         var source = request.Header;
         var header = new SIPHeader(new SIPFromHeader(source.From.FromUserField.Copy(), source.From.FromTag),
             new SIPToHeader(source.To.ToUserField.Copy(), source.To.ToTag), source.CSeq, source.CallId);
-        return new SIPResponse(status, reasonPhrase, header);
+        return new SIPResponse(status, header);
     }
 }

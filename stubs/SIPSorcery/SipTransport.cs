@@ -5,36 +5,32 @@ using System.Net.Sockets;
 
 namespace SIPSorcery.SIP;
 
-public abstract class SIPChannel(IPEndPoint listeningEndPoint)
-{
-    public IPEndPoint ListeningEndPoint { get; } = listeningEndPoint;
-}
+public abstract class SIPChannel;
 
 // The flag would choose a dual-mode socket; with no socket it changes nothing.
 public sealed class SIPUDPChannel : SIPChannel
 {
-    public SIPUDPChannel(IPEndPoint endPoint, bool useDualMode) : base(endPoint) { }
+    public SIPUDPChannel(IPEndPoint endPoint, bool useDualMode) { }
 }
 
 public sealed class SIPTCPChannel : SIPChannel
 {
-    public SIPTCPChannel(IPEndPoint endPoint, bool useDualMode) : base(endPoint) { }
+    public SIPTCPChannel(IPEndPoint endPoint, bool useDualMode) { }
 }
 
 public sealed class SIPTransport
 {
-    private readonly List<SIPChannel> _channels = [];
-
 #pragma warning disable CS0067 // Nothing arrives without a network, so this never fires.
     /// Raised with (local end point, remote end point, request) for each request received.
     public event Func<IPEndPoint, IPEndPoint, SIPRequest, Task>? SIPTransportRequestReceived;
 #pragma warning restore CS0067
 
-    public void AddSIPChannel(SIPChannel channel) => _channels.Add(channel);
+    // With no socket a channel has nothing to do, so none is kept.
+    public void AddSIPChannel(SIPChannel channel) { }
 
     public Task<SocketError> SendResponseAsync(SIPResponse response) => Task.FromResult(SocketError.Success);
 
-    public void Shutdown() => _channels.Clear();
+    public void Shutdown() { }
 }
 
 public sealed class SIPNonInviteTransaction

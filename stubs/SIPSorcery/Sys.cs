@@ -2,8 +2,4 @@
 namespace SIPSorcery.Sys;
 
 /// The ports an RTP channel may bind within; RTPChannel takes one (Garbenia passes null).
-public sealed class PortRange(int start, int end)
-{
-    public int Start { get; } = start;
-    public int End { get; } = end;
-}
+public sealed class PortRange;
