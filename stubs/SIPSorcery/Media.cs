@@ -17,7 +17,7 @@ public class VoIPMediaSession
     // No socket is opened, so SDP carries a nominal port: port 0 would mark the stream as rejected.
     private const int NominalPort = 49152;
     private const int LocalEventPayloadId = 101;
-    private static readonly AudioFormat[] DefaultFormats = [new(AudioCodecsEnum.PCMU, 0), new(AudioCodecsEnum.PCMA, 8)];
+    private static readonly IReadOnlyList<AudioFormat> DefaultFormats = new AudioEncoder().SupportedFormats;
 
     private readonly MediaEndPoints _endpoints;
     private SDP? _remote;
