@@ -40,7 +40,9 @@ public partial class MainWindow : Window
         DataContext = vm;
         SetupTrayIcon();
         vm.SettingsVM.SettingsSaved += (_, _) => RefreshHotkeys();
-        Closed += (_, _) => _hotkeys?.Dispose();
+        // Application.Shutdown closes the window even when Window_Closing cancels, so the tray
+        // icon and menu are disposed here as well.
+        Closed += (_, _) => { _hotkeys?.Dispose(); _trayIcon?.Dispose(); _trayMenu?.Dispose(); };
         vm.PropertyChanged += ViewModel_PropertyChanged;
     }
 
@@ -167,13 +169,18 @@ public partial class MainWindow : Window
             UserPresenceStatus.Offline => System.Drawing.Color.FromArgb(42, 72, 104),
             _ => System.Drawing.Color.FromArgb(52, 211, 153)
         };
+        var previous = _trayIcon.Icon;
         _trayIcon.Icon = CreateTrayIcon(color);
+        // Icon.FromHandle does not own the handle that GetHicon made, so the old one is destroyed here.
+        if (previous is not null) { DestroyIcon(previous.Handle); previous.Dispose(); }
     }
+
+    [DllImport("user32.dll")] private static extern bool DestroyIcon(IntPtr icon);
 
     private static Icon CreateTrayIcon(System.Drawing.Color color)
     {
         // The circle is inset by 1 px so its 1 px outline fits inside the 16×16 bitmap.
-        var bmp = new Bitmap(16, 16);
+        using var bmp = new Bitmap(16, 16);
         using (var g = System.Drawing.Graphics.FromImage(bmp))
         {
             g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;

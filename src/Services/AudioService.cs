@@ -63,9 +63,10 @@ public class AudioService
     /// </summary>
     public bool TestAudio(int outputDeviceIndex)
     {
+        WaveOut? output = null;
         try
         {
-            var output = new WaveOut { DeviceNumber = outputDeviceIndex };
+            output = new WaveOut { DeviceNumber = outputDeviceIndex };
             var tone = new OffsetSampleProvider(new SignalGenerator(8000, 1)
             {
                 Frequency = 440,
@@ -83,6 +84,7 @@ public class AudioService
         catch (Exception ex)
         {
             _log.Error($"Audio test failed: {ex.GetType().Name}");
+            output?.Dispose();
             return false;
         }
     }

@@ -423,12 +423,14 @@ internal sealed class CallRecordingService
     {
         if (!Supported(format)) return Array.Empty<short>();
         var pcm = decoder.DecodeAudio(payload, format);
-        // G.722 decodes at 16 kHz. Averaging each pair halves the rate to the file's 8 kHz, so 320
+        // G.722 decodes at 16 kHz, and Opus at its 48 kHz clock with its channels interleaved.
+        // Averaging each group of samples brings either to the file's 8 kHz mono, so G.722's 320
         // samples become 160.
-        if (format.Codec != AudioCodecsEnum.G722) return pcm;
-        var mono = new short[pcm.Length / 2];
+        var group = format.Codec == AudioCodecsEnum.G722 ? 2 : format.ClockRate / 8000 * format.ChannelCount;
+        if (group <= 1) return pcm;
+        var mono = new short[pcm.Length / group];
         for (var index = 0; index < mono.Length; index++)
-            mono[index] = (short)((pcm[index * 2] + pcm[index * 2 + 1]) / 2);
+            mono[index] = (short)Enumerable.Range(index * group, group).Average(sample => pcm[sample]);
         return mono;
     }
 

@@ -68,7 +68,7 @@ public sealed class LogService
         lock (Gate)
         {
             var now = _utcNow();
-            var bytes = Encoding.UTF8.GetBytes($"{now:yyyy-MM-dd HH:mm:ss.fff}Z [{level}] {message}{Environment.NewLine}");
+            var bytes = Encoding.UTF8.GetBytes(string.Create(CultureInfo.InvariantCulture, $"{now:yyyy-MM-dd HH:mm:ss.fff}Z [{level}] {message}{Environment.NewLine}"));
             try { Append(now, bytes); }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
@@ -93,7 +93,7 @@ public sealed class LogService
             Prune(today);
             _lastCleanup = today;
         }
-        var day = $"phone-{now:yyyyMMdd}-";
+        var day = string.Create(CultureInfo.InvariantCulture, $"phone-{now:yyyyMMdd}-");
         var current = Directory.EnumerateFiles(_directory, day + "*.log").Select(Path.GetFileName)
             .Where(n => n is not null && Segment.IsMatch(n)).Max();
         var sequence = current is null ? 0 : int.Parse(Segment.Match(current).Groups[2].Value, CultureInfo.InvariantCulture);

@@ -144,12 +144,10 @@ internal sealed class SipCallLeg : CallLeg
         }
         else
         {
-            try { Agent.TakeOffHold(); }
-            finally
-            {
-                try { _endpoint?.Resume(); }
-                finally { media.AudioOutput.Silence(Muted); TouchAudio(); }
-            }
+            // If taking the call off hold fails, it stays held, paused and silent.
+            Agent.TakeOffHold();
+            try { _endpoint?.Resume(); }
+            finally { media.AudioOutput.Silence(Muted); TouchAudio(); }
         }
     }
 

@@ -114,7 +114,7 @@ public sealed class SipService : IDisposable
                 if (!string.IsNullOrWhiteSpace(replaces))
                 {
                     var original = request.Copy();
-                    request.Header.Replaces = null;
+                    original.Header.Replaces = null;
                     request = original;
                 }
                 var from = request.Header.From;
@@ -440,7 +440,7 @@ public sealed class SipService : IDisposable
                 return SIPResponse.GetResponse(request, SIPResponseStatusCodesEnum.UnsupportedMediaType, null);
             var media = leg.Agent.MediaSession!;
             var remote = SDP.ParseSDPDescription(request.Body);
-            if (media.SetRemoteDescription(SdpType.answer, remote) != SetDescriptionResultEnum.OK)
+            if (media.SetRemoteDescription(SdpType.offer, remote) != SetDescriptionResultEnum.OK)
                 return SIPResponse.GetResponse(request, SIPResponseStatusCodesEnum.NotAcceptableHere, null);
             var streamStatus = remote.GetMediaStreamStatus(SDPMediaTypesEnum.audio, 0);
             // Our answer direction follows the remote offer. It stays SendOnly while we hold the

@@ -356,7 +356,7 @@ public class MainViewModel : ViewModelBase
         // Reports presence again only on the change from in a call to no active leg, and only
         // while registered and not Offline.
         if (wasInCall && c.Active is null && _sipService.IsRegistered && UserStatus != UserPresenceStatus.Offline)
-            _webhookService.FireStatusChange(UserStatus.ToWebhookString(), null, null, null, null, _settingsService.GetSettings().Sip.Username);
+            _webhookService.FireStatusChange(IsDoNotDisturb ? "do_not_disturb" : UserStatus.ToWebhookString(), null, null, null, null, _settingsService.GetSettings().Sip.Username);
     }
 
     private Task AnswerAsync(CallLeg? caller)
@@ -388,7 +388,7 @@ public class MainViewModel : ViewModelBase
     public void SetUserStatus(UserPresenceStatus status)
     {
         UserStatus = status;
-        _webhookService.FireStatusChange(status.ToWebhookString(), null, null, null, null, _settingsService.GetSettings().Sip.Username);
+        _webhookService.FireStatusChange(IsDoNotDisturb ? "do_not_disturb" : status.ToWebhookString(), null, null, null, null, _settingsService.GetSettings().Sip.Username);
     }
 
     /// <summary>Loads the license holder details and the SIP display name,

@@ -4,8 +4,8 @@ namespace SIPSorceryMedia.Abstractions;
 
 public enum AudioCodecsEnum { PCMU, PCMA, G722, OPUS }
 
-/// A codec under an RTP payload type. ClockRate is the RTP clock the SDP announces.
-public readonly record struct AudioFormat(AudioCodecsEnum Codec, int FormatID, int ClockRate = 8000);
+/// A codec under an RTP payload type. ClockRate and ChannelCount are what the SDP announces.
+public readonly record struct AudioFormat(AudioCodecsEnum Codec, int FormatID, int ClockRate = 8000, int ChannelCount = 1);
 
 public sealed class EncodedAudioFrame(AudioFormat audioFormat, byte[] encodedAudio)
 {

@@ -54,7 +54,7 @@ public enum SDPMediaTypesEnum { audio }
 
 public enum MediaStreamStatusEnum { SendRecv, SendOnly, RecvOnly, Inactive }
 
-public enum SdpType { answer }
+public enum SdpType { offer, answer }
 
 public enum SetDescriptionResultEnum { OK, NoRemoteMedia, AudioIncompatible }
 
@@ -196,7 +196,8 @@ public sealed class SDP
             if (map is null) return null;
             var parts = map.Split('/');
             if (!Enum.TryParse<AudioCodecsEnum>(parts[0], true, out var codec) || !Enum.IsDefined(codec)) return null;
-            return new AudioFormat(codec, id, parts.Length > 1 && int.TryParse(parts[1], out var clock) ? clock : 8000);
+            return new AudioFormat(codec, id, parts.Length > 1 && int.TryParse(parts[1], out var clock) ? clock : 8000,
+                parts.Length > 2 && int.TryParse(parts[2], out var channels) ? channels : 1);
         }
 
         public bool IsTelephoneEvent(int id) =>

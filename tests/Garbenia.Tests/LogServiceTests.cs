@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.IO.Compression;
 using System.Text;
 
@@ -79,6 +80,25 @@ public sealed class LogServiceTests : IDisposable
 
         Assert.All(expired, path => Assert.False(File.Exists(path)));
         Assert.All(kept, path => Assert.True(File.Exists(path)));
+    }
+
+    [Fact]
+    public void DatesNamesAndLinesInTheGregorianCalendarWhateverTheCulture()
+    {
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("th-TH");
+        try
+        {
+            _now = _now.AddDays(-14);
+            _temp.Log(() => _now).Log("old");
+            _now = _now.AddDays(14);
+            _temp.Log(() => _now).Log("today");
+        }
+        finally { CultureInfo.CurrentCulture = culture; }
+
+        // The segment from 14 days back was pruned, so only today's remains.
+        Assert.Equal(Segment(0), Assert.Single(Directory.GetFiles(_temp.File("logs"))));
+        Assert.StartsWith("2025-03-20 09:30:00.000Z [INFO] today", File.ReadAllText(Segment(0)));
     }
 
     [Fact]
