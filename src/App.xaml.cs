@@ -96,7 +96,7 @@ public partial class App : Application
             MessageBox.Show("Your saved phone settings could not be read. Please sign in again.", "Garbenia", MessageBoxButton.OK, MessageBoxImage.Information);
         }
         // A tray start is honoured only while Windows startup is enabled.
-        var startInTray = e.Args.Contains("--start-in-tray", StringComparer.OrdinalIgnoreCase)
+        var startInTray = e.Args.Contains(WindowsStartup.Argument, StringComparer.OrdinalIgnoreCase)
             && WindowsStartup.Enabled;
         // Provisioning goes straight to the main window without a check. A revoked or expired
         // licence, or a reset requested from login, loops back to provisioning.

@@ -1,3 +1,5 @@
+using Garbenia.Services;
+
 namespace Garbenia.Models;
 
 public class AppSettings
@@ -67,8 +69,8 @@ public class RecordingSettings
 
 public class GeneralSettings
 {
-    public string AnswerShortcut { get; set; } = "Ctrl+Shift+A";
-    public string RejectShortcut { get; set; } = "Ctrl+Shift+R";
+    public string AnswerShortcut { get; set; } = CallShortcuts.DefaultAnswer;
+    public string RejectShortcut { get; set; } = CallShortcuts.DefaultReject;
     /// <summary>
     /// Defaults: 30 retention days, close to tray and auto-register on.
     /// </summary>

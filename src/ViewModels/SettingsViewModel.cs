@@ -38,8 +38,8 @@ public class SettingsViewModel : ViewModelBase
     private int _volume = 100;
 
     // Call shortcut settings
-    private string _answerShortcut = "Ctrl+Shift+A";
-    private string _rejectShortcut = "Ctrl+Shift+R";
+    private string _answerShortcut = CallShortcuts.DefaultAnswer;
+    private string _rejectShortcut = CallShortcuts.DefaultReject;
 
     // The call shortcuts as last saved.
     internal CallShortcuts SavedShortcuts { get; private set; } = CallShortcuts.Defaults;
