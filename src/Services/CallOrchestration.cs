@@ -385,11 +385,11 @@ internal sealed class CallRecordingService
         try
         {
             var root = _directory ?? RecordingQueue.DefaultRoot;
-            var recipient = RecordingQueue.Destination(root, _config.UploadUrl);
-            Directory.CreateDirectory(recipient);
+            var destination = RecordingQueue.Destination(root, _config.UploadUrl);
+            Directory.CreateDirectory(destination);
             var safeCallId = RecordingQueue.FileId(callId);
             var path = Path.Combine(
-                recipient,
+                destination,
                 $"{safeCallId}-{Guid.NewGuid():N}.wav");
             lock (_gate)
             {

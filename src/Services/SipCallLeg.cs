@@ -71,9 +71,9 @@ internal sealed class SipCallLeg : CallLeg
 
     private CallMediaSession OpenDeviceMedia()
     {
-        var o = _settings.GetSettings().Audio;
+        var audio = _settings.GetSettings().Audio;
         _endpoint = new WindowsAudioEndPoint(
-            new AudioEncoder(false, false), o.OutputDeviceIndex, o.InputDeviceIndex,
+            new AudioEncoder(false, false), audio.OutputDeviceIndex, audio.InputDeviceIndex,
             false, false);
         // Limited to the formats the recorder accepts, so captured audio can always be written.
         _endpoint.RestrictFormats(CallRecordingService.Supported);

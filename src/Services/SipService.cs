@@ -196,20 +196,20 @@ public sealed class SipService : IDisposable
         _log.CallStarted(inbound, number);
         var leg = new SipCallLeg(id, number, name, inbound, transport, _settings, _log)
         { Account = sip, MediaFactory = MediaFactory };
-        var a = leg.Agent;
-        a.ClientCallRinging += (_, _) => Post(() => Calls.Ringing(leg));
-        a.ClientCallAnswered += (_, _) => Post(() => Connected(leg));
-        a.ClientCallFailed += (_, _, response) => Post(() =>
+        var agent = leg.Agent;
+        agent.ClientCallRinging += (_, _) => Post(() => Calls.Ringing(leg));
+        agent.ClientCallAnswered += (_, _) => Post(() => Connected(leg));
+        agent.ClientCallFailed += (_, _, response) => Post(() =>
         {
             if (!Calls.Owns(leg)) return;
             Calls.Failed(leg, response?.StatusCode);
             Notice?.Invoke(response?.StatusCode switch { 486 => "The number is busy.", 487 => "Call cancelled.", _ => "The call could not be connected." });
         });
-        a.ServerCallCancelled += (_, _) => Post(() => Calls.End(leg, "missed", false));
-        a.ServerCallRingTimeout += _ => Post(() => Calls.End(leg, "missed", true));
-        a.OnCallHungup += _ => Post(() => Calls.End(leg, leg.ConnectedAt.HasValue ? "answered" : leg.Inbound ? "missed" : "cancelled", false));
-        a.RemotePutOnHold += () => Post(() => Calls.RemoteHold(leg, true));
-        a.RemoteTookOffHold += () => Post(() => { leg.TouchAudio(); Calls.RemoteHold(leg, false); });
+        agent.ServerCallCancelled += (_, _) => Post(() => Calls.End(leg, "missed", false));
+        agent.ServerCallRingTimeout += _ => Post(() => Calls.End(leg, "missed", true));
+        agent.OnCallHungup += _ => Post(() => Calls.End(leg, leg.ConnectedAt.HasValue ? "answered" : leg.Inbound ? "missed" : "cancelled", false));
+        agent.RemotePutOnHold += () => Post(() => Calls.RemoteHold(leg, true));
+        agent.RemoteTookOffHold += () => Post(() => { leg.TouchAudio(); Calls.RemoteHold(leg, false); });
         return leg;
     }
 

@@ -317,14 +317,14 @@ public class MainViewModel : ViewModelBase
     /// </summary>
     private void RefreshCalls()
     {
-        var c = _sipService.Calls;
+        var calls = _sipService.Calls;
         // Read before IsInCall is updated below, so the status report at the end can tell that a
         // call has just ended.
         bool wasInCall = IsInCall;
         // Only legs in the Incoming state are shown as ringing. The Active slot feeds the incoming
         // prompt and the Other slot feeds the call-waiting prompt.
-        _incoming = c.Active?.State == LegState.Incoming ? c.Active : null;
-        _waiting = c.Other?.State == LegState.Incoming ? c.Other : null;
+        _incoming = calls.Active?.State == LegState.Incoming ? calls.Active : null;
+        _waiting = calls.Other?.State == LegState.Incoming ? calls.Other : null;
         IncomingCallerName = _incoming?.Name ?? "";
         IncomingCallerNumber = _incoming?.Number ?? "";
         WaitingCallerName = _waiting?.Name ?? "";
@@ -337,7 +337,7 @@ public class MainViewModel : ViewModelBase
         // A leg still ringing in the Active slot does not count as a call. For example, Active
         // ringing with no Other gives IsInCall false and ShowIncomingCall true, so the lockout
         // overlay can still appear while the phone rings.
-        IsInCall = c.Active is not null && _incoming is null;
+        IsInCall = calls.Active is not null && _incoming is null;
         // Both flags are computed from IsBlocked and IsInCall and raise no change of their own, so
         // they are raised here after IsInCall may have changed.
         OnPropertyChanged(nameof(ShowLicenseOverlay));
@@ -355,7 +355,7 @@ public class MainViewModel : ViewModelBase
 
         // Reports presence again only on the change from in a call to no active leg, and only
         // while registered and not Offline.
-        if (wasInCall && c.Active is null && _sipService.IsRegistered && UserStatus != UserPresenceStatus.Offline)
+        if (wasInCall && calls.Active is null && _sipService.IsRegistered && UserStatus != UserPresenceStatus.Offline)
             _webhookService.FireStatusChange(IsDoNotDisturb ? "do_not_disturb" : UserStatus.ToWebhookString(), null, null, null, null, _settingsService.GetSettings().Sip.Username);
     }
 
