@@ -185,7 +185,7 @@ public partial class App : Application
 
     private async Task MaintainFilesAsync(SettingsService settings, CallHistoryService history, CancellationToken stop)
     {
-        var recordings = new Garbenia.Services.RecordingQueue(Garbenia.Services.RecordingQueue.DefaultRoot, _logService);
+        var recordings = new RecordingQueue(RecordingQueue.DefaultRoot, _logService);
         var lastCleanup = DateTime.MinValue;
         try
         {

@@ -138,10 +138,9 @@ public partial class MainWindow : Window
             {
                 if (e.PropertyName == nameof(MainViewModel.StatusText) && _trayIcon != null)
                 {
-                    var regStatus = _viewModel.RegistrationStatus;
                     // The tooltip shows presence, then registration on the next line. Only a
                     // presence change recolours the icon.
-                    _trayIcon.Text = "Garbenia - " + _viewModel.StatusText + "\n" + regStatus;
+                    _trayIcon.Text = "Garbenia - " + _viewModel.StatusText + "\n" + _viewModel.RegistrationStatus;
                     UpdateTrayIconColor();
                 }
                 if (e.PropertyName == nameof(MainViewModel.RegistrationStatus) && _trayIcon != null)

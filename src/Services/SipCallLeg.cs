@@ -30,8 +30,7 @@ internal sealed class SipCallLeg : CallLeg
         Agent = new SIPUserAgent(transport, null);
         // Finish completes this with false. Running continuations asynchronously keeps awaiters
         // from running inline inside Finish.
-        Answered = new TaskCompletionSource<bool>(System.Threading.Tasks.TaskCreationOptions
-            .RunContinuationsAsynchronously);
+        Answered = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
         // -1 sits below any valid CSeq, so the first identity update always counts as newer.
         LastIdentityCSeq = -1;
     }
@@ -55,7 +54,7 @@ internal sealed class SipCallLeg : CallLeg
     /// threads.
     /// </summary>
     public void TouchAudio() =>
-        System.Threading.Interlocked.Exchange(ref _lastAudio, Environment.TickCount64);
+        Interlocked.Exchange(ref _lastAudio, Environment.TickCount64);
 
     public CallMediaSession OpenMedia()
     {

@@ -473,7 +473,7 @@ public sealed class SipService : IDisposable
         public RegistrationState State { get; } = new();
         public SIPRegistrationUserAgent? Registrar;
         public SIPTransport? Transport;
-        public System.Net.IPAddress? PublicAddress;
+        public IPAddress? PublicAddress;
         public Timer? Retry;
         public bool PendingChange, ReopenAfterCall;
     }
@@ -668,7 +668,7 @@ public sealed class SipService : IDisposable
             var address = await _addressClient.GetStringAsync("https://api.ipify.org");
             // A lookup that finishes after a newer registration has started must not overwrite
             // that registration's address.
-            if (account.State.Current(generation) && System.Net.IPAddress.TryParse(address.Trim(), out var ip))
+            if (account.State.Current(generation) && IPAddress.TryParse(address.Trim(), out var ip))
                 account.PublicAddress = ip;
         }
         catch (Exception e) { _log.Warn("Public address lookup: " + e.GetType().Name); }

@@ -118,8 +118,7 @@ sealed class UpdateChannel
                 throw new UpdateVerificationException("The installer SHA-256 does not match the update listing.");
             var subject = await Task.Run(() => _trustedSubject(path), stop);
             if (subject is null) throw new UpdateVerificationException("Windows could not verify the installer signature.");
-            const string Expected = InstallerSignature.ExpectedPublisherSubject;
-            if (!string.Equals(subject, Expected, StringComparison.OrdinalIgnoreCase))
+            if (!string.Equals(subject, InstallerSignature.ExpectedPublisherSubject, StringComparison.OrdinalIgnoreCase))
                 throw new UpdateVerificationException("The installer was signed by an unexpected publisher.");
             // Last cancellation point; once _launch runs the installer is left in place.
             stop.ThrowIfCancellationRequested();

@@ -290,8 +290,6 @@ public class MainViewModel : ViewModelBase
             CurrentView = DialPadVM;
         });
 
-        SettingsVM.SettingsSaved += (_, _) => { };
-
         CurrentView = DialPadVM;
     }
 
@@ -364,8 +362,7 @@ public class MainViewModel : ViewModelBase
         if (caller is null) return Task.CompletedTask;
         // The number is read before the answer is awaited, so the CRM lookup uses the caller
         // number as it was when Answer was pressed.
-        string number = caller.Number;
-        return AnswerFromAsync(caller, number);
+        return AnswerFromAsync(caller, caller.Number);
 
         async Task AnswerFromAsync(CallLeg caller, string number)
         {

@@ -2,20 +2,21 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Input;
+using Garbenia.Services;
 
 namespace Garbenia.ViewModels;
 
 public sealed class UpdateViewModel : ViewModelBase
 {
-    private readonly Garbenia.Services.UpdateChannel _channel;
+    private readonly UpdateChannel _channel;
     private readonly Version _current;
     private readonly Func<bool> _callInProgress;
     private readonly Func<bool> _enabled;
-    private readonly Garbenia.Services.LogService _log;
+    private readonly LogService _log;
     private readonly Action _closeApp;
     private readonly CancellationToken _stop;
 
-    private Garbenia.Services.UpdateRelease? _offer;
+    private UpdateRelease? _offer;
     private string _message = "";
     private bool _installing;
 
@@ -33,8 +34,8 @@ public sealed class UpdateViewModel : ViewModelBase
     public ICommand InstallCommand { get; }
     public ICommand LaterCommand { get; }
 
-    internal UpdateViewModel(Garbenia.Services.UpdateChannel channel, Version current,
-        Func<bool> callInProgress, Func<bool> enabled, Garbenia.Services.LogService log,
+    internal UpdateViewModel(UpdateChannel channel, Version current,
+        Func<bool> callInProgress, Func<bool> enabled, LogService log,
         Action closeApp, CancellationToken stop)
     {
         _channel = channel;
@@ -92,12 +93,12 @@ public sealed class UpdateViewModel : ViewModelBase
         }
     }
 
-    private void SetOffer(Garbenia.Services.UpdateRelease? release)
+    private void SetOffer(UpdateRelease? release)
     {
         _offer = release;
         Message = release == null ? "" : $"Garbenia {release.Version} is available. {release.Notes}";
         // A release whose minimum supported version exceeds the running one appends a warning.
-        if (release != null && Garbenia.Services.UpdateChannel.ParseVersion(release.MinimumSupported) > _current)
+        if (release != null && UpdateChannel.ParseVersion(release.MinimumSupported) > _current)
             Message += " Your installed version is no longer supported.";
         OnPropertyChanged(nameof(Visible));
     }
@@ -123,7 +124,7 @@ public sealed class UpdateViewModel : ViewModelBase
                 SetOffer(_enabled() ? _offer : null);
         }
         catch (OperationCanceledException) when (_stop.IsCancellationRequested) { }
-        catch (Garbenia.Services.UpdateVerificationException e)
+        catch (UpdateVerificationException e)
         {
             _log.Warn("Update refused: " + e.Message);
             // The verification message is shown to the user alongside the note that no installer
